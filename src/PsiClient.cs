@@ -22,8 +22,8 @@ namespace PSIClient
         private const int PSI_WAIT_TIME_MS = 500;
         private const int PSI_RETRY_ATTEMPTS = 5;
         /// <summary>
-        /// Static and never reset, so Init and SDMSnapshot share one retry budget. Once it reaches
-        /// 5, any later loop gives up after a single failure.
+        /// Reset at the start of each Init and SDMSnapshot; within one Init the connect and create
+        /// loops share it.
         /// </summary>
         private static int retryAttempts;
         private PsiClient()
@@ -72,6 +72,10 @@ namespace PSIClient
         /// <param name="e">Event-specific parameters. Not used.</param>
         private static void PsiSystemDataCompacting(object sender, PsiSystemDataCompactingEventArgs e)
         {
+            // Only do something when the SDM is loaded
+            if (Instance == null || Instance.SystemDataModel == null)
+                return;
+
             // Refresh data model
             PsiSystemDataModel.UpdateForCompaction(Instance.SystemDataModel);
 
@@ -121,6 +125,7 @@ namespace PSIClient
         public static bool Init()
         {
             // Load the PSI
+            retryAttempts = 0;
             try
             {
                 while (!PsiSystemDataModel.Connect())
@@ -139,18 +144,22 @@ namespace PSIClient
                 return false;
             }
 
-            // Register for PSI event notification
+            // Register for PSI event notification, once however often Init is called
+            PsiSystemDataModel.PsiSystemDataChanged -= PsiSystemDataChanged;
             PsiSystemDataModel.PsiSystemDataChanged += PsiSystemDataChanged;
+            PsiSystemDataModel.PsiDriverBusy -= PsiDriverBusy;
             PsiSystemDataModel.PsiDriverBusy += PsiDriverBusy;
+            PsiSystemDataModel.PsiOutOfBandError -= PsiOutOfBandError;
             PsiSystemDataModel.PsiOutOfBandError += PsiOutOfBandError;
+            PsiSystemDataModel.PsiSystemDataCompacting -= PsiSystemDataCompacting;
             PsiSystemDataModel.PsiSystemDataCompacting += PsiSystemDataCompacting;
 
             // Create the PSI model interface if its not already initialized
-            if (Instance == null)
+            if (Instance == null || Instance.SystemDataModel == null)
             {
-                // Created only on the first successful Init; later calls keep the existing
-                // instance and its model.
-                Instance = new PsiClient();
+                // Created on the first Init that connects; later calls keep the existing instance,
+                // and load its model again only if an earlier Init failed to.
+                Instance = Instance ?? new PsiClient();
 
                 // The assignment runs in the loop condition, so every retry stores the latest
                 // Create result on the instance.
@@ -162,7 +171,7 @@ namespace PSIClient
                     Thread.Sleep(PSI_WAIT_TIME_MS);
                 }
 
-                // Reached with null only when the shared retry budget ran out in the loop above.
+                // Reached with null only when the retry budget ran out in the loop above.
                 if (Instance.SystemDataModel == null)
                     return false;
             }
@@ -210,6 +219,7 @@ namespace PSIClient
         public static PsiSystemDataModel SDMSnapshot()
         {
             PsiSystemDataModel sdm;
+            retryAttempts = 0;
             // Returns null once the retries are used up, so callers must check the result.
             while ((sdm = PsiSystemDataModel.Create()) == null)
             {
